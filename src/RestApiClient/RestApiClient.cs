@@ -117,15 +117,16 @@ namespace ET.Core.Connectors.RestApiClient
         }
 
         /// <summary>
-        /// Mutates and returns the shared client. HttpClient rejects a Timeout change once it has
-        /// sent a request, so passing a timeout after the first call throws
+        /// Mutates and returns the shared client. Timeout is set only when it differs from the
+        /// client's, since HttpClient rejects a Timeout change once it has sent a request: the same
+        /// timeout may be passed on every call, but a different one after the first call throws
         /// InvalidOperationException.
         /// </summary>
         protected virtual HttpClient GetClient(TimeSpan? timeout = null, CancellationToken cancellationToken = default, Dictionary<string, string> customHeaders = null)
         {
             var httpClient = _httpClient;
 
-            if (timeout != null)
+            if (timeout != null && timeout.Value != httpClient.Timeout)
             {
                 httpClient.Timeout = timeout.Value;
             }
