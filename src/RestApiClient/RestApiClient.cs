@@ -131,20 +131,24 @@ namespace ET.Core.Connectors.RestApiClient
                 httpClient.Timeout = timeout.Value;
             }
 
-            // A null header map means no header changes.
-            foreach (var kvp in (customHeaders ?? new Dictionary<string, string>()))
+            // Calls at once on the shared client would otherwise race on its headers.
+            lock (httpClient.DefaultRequestHeaders)
             {
-                //delete headers if exist to make values update
-                if (httpClient.DefaultRequestHeaders.Contains(kvp.Key))
+                // A null header map means no header changes.
+                foreach (var kvp in (customHeaders ?? new Dictionary<string, string>()))
                 {
-                    // Add on an existing name would append a second value, so the old one is
-                    // removed first and the new value replaces it.
-                    httpClient.DefaultRequestHeaders.Remove(kvp.Key);
-                }
+                    //delete headers if exist to make values update
+                    if (httpClient.DefaultRequestHeaders.Contains(kvp.Key))
+                    {
+                        // Add on an existing name would append a second value, so the old one is
+                        // removed first and the new value replaces it.
+                        httpClient.DefaultRequestHeaders.Remove(kvp.Key);
+                    }
 
-                // Headers go on DefaultRequestHeaders, so they are sent with all later requests
-                // too, not only this one.
-                httpClient.DefaultRequestHeaders.Add(kvp.Key, kvp.Value);
+                    // Headers go on DefaultRequestHeaders, so they are sent with all later requests
+                    // too, not only this one.
+                    httpClient.DefaultRequestHeaders.Add(kvp.Key, kvp.Value);
+                }
             }
 
             return httpClient;

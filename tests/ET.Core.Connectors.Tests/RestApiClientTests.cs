@@ -113,6 +113,14 @@ namespace ET.Core.Connectors.Tests
             await client.GetAsync(Prefix + "headers/1", customHeaders: new Dictionary<string, string> { { "X-Test", "2" } });
 
             Assert.Equal(new[] { "2" }, httpClient.DefaultRequestHeaders.GetValues("X-Test"));
+
+            // Calls at once, each with a value of its own, still leave one value for the name; the
+            // cancelled token ends each call right after its headers are set.
+            var cancelled = new CancellationToken(true);
+            var calls = new Task[20000];
+            Parallel.For(0, calls.Length, i => calls[i] = client.GetAsync(Prefix + "headers/1", cancellationToken: cancelled, customHeaders: new Dictionary<string, string> { { "X-Test", i.ToString() } }));
+            await Assert.ThrowsAsync<TaskCanceledException>(() => Task.WhenAll(calls));
+            Assert.Single(httpClient.DefaultRequestHeaders.GetValues("X-Test"));
         }
 
         [Fact]
