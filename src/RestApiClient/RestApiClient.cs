@@ -17,7 +17,7 @@ namespace ET.Core.Connectors.RestApiClient
     public class RestApiClient : IRESTApiClient
     {
         private readonly HttpClient _httpClient;
-        private readonly bool IsXml;
+        private readonly bool _isXml;
 
         /// <summary>
         /// Only this constructor can set the XML flag; an instance built from a supplied HttpClient
@@ -25,7 +25,7 @@ namespace ET.Core.Connectors.RestApiClient
         /// </summary>
         public RestApiClient(bool isXml = false) : this(new HttpClient())
         {
-            this.IsXml = isXml;
+            _isXml = isXml;
         }
 
         public RestApiClient(HttpClient httpClient)
@@ -92,7 +92,7 @@ namespace ET.Core.Connectors.RestApiClient
         {
             // Only this overload honours the XML flag on the way out; every other post and put
             // always sends JSON.
-            return await ExecuteAsync<TReturn>(client => IsXml ? client.PostAsXmlWithSerializerAsync(uriPath, value, cancellationToken)
+            return await ExecuteAsync<TReturn>(client => _isXml ? client.PostAsXmlWithSerializerAsync(uriPath, value, cancellationToken)
                 : client.PostAsJsonAsync(uriPath, value, cancellationToken), timeout, cancellationToken, customHeaders);
         }
 
@@ -169,7 +169,7 @@ namespace ET.Core.Connectors.RestApiClient
                 if (!response.IsSuccessStatusCode) response.EnsureSuccessStatusCode();
                 // Empty JSON text deserializes to null, so a successful reply with no body gives
                 // default(T).
-                return IsXml ? responseContent.DeserializeFromXmlStringWithSplit<T>() : JsonConvert.DeserializeObject<T>(responseContent);
+                return _isXml ? responseContent.DeserializeFromXmlStringWithSplit<T>() : JsonConvert.DeserializeObject<T>(responseContent);
             }
             // Reached only when the request delegate yields no response; the caller gets
             // default(T) rather than an error.
