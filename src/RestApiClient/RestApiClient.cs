@@ -124,34 +124,32 @@ namespace ET.Core.Connectors.RestApiClient
         /// </summary>
         protected virtual HttpClient GetClient(TimeSpan? timeout = null, CancellationToken cancellationToken = default, Dictionary<string, string> customHeaders = null)
         {
-            var httpClient = _httpClient;
-
-            if (timeout != null && timeout.Value != httpClient.Timeout)
+            if (timeout != null && timeout.Value != _httpClient.Timeout)
             {
-                httpClient.Timeout = timeout.Value;
+                _httpClient.Timeout = timeout.Value;
             }
 
             // Calls at once on the shared client would otherwise race on its headers.
-            lock (httpClient.DefaultRequestHeaders)
+            lock (_httpClient.DefaultRequestHeaders)
             {
                 // A null header map means no header changes.
                 foreach (var kvp in (customHeaders ?? new Dictionary<string, string>()))
                 {
                     //delete headers if exist to make values update
-                    if (httpClient.DefaultRequestHeaders.Contains(kvp.Key))
+                    if (_httpClient.DefaultRequestHeaders.Contains(kvp.Key))
                     {
                         // Add on an existing name would append a second value, so the old one is
                         // removed first and the new value replaces it.
-                        httpClient.DefaultRequestHeaders.Remove(kvp.Key);
+                        _httpClient.DefaultRequestHeaders.Remove(kvp.Key);
                     }
 
                     // Headers go on DefaultRequestHeaders, so they are sent with all later requests
                     // too, not only this one.
-                    httpClient.DefaultRequestHeaders.Add(kvp.Key, kvp.Value);
+                    _httpClient.DefaultRequestHeaders.Add(kvp.Key, kvp.Value);
                 }
             }
 
-            return httpClient;
+            return _httpClient;
         }
 
         private async Task<T> ExecuteAsync<T>(Func<HttpClient, Task<HttpResponseMessage>> action,
